@@ -58,124 +58,124 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static unsafe extern void* EncodePointer(void* Ptr);
 
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe std.locale.id* ConstructLocaleId(std.locale.id* p0, uint p1);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern void ThrowBadAlloc();
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe void ThrowLengthError(sbyte* p0);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe int strcpy_s(sbyte* p0, uint p1, sbyte* p2);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe int MultiByteToWideChar(uint p0, uint p1, sbyte* p2, int p3, char* p4, int p5);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe int WideCharToMultiByte(uint p0, uint p1, char* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe void ThrowOutOfRange(sbyte* p0);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe sbyte* GetSystemErrorText(int p0);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe sbyte* GetWindowsErrorText(int p0);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe void* @new(uint p0);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe void* AllocateMemory(uint p0);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern int __CxxQueryExceptionSize();
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe int __CxxDetectRethrow(void* p0);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe std.exception* CopyException(std.exception* p0, std.exception* p1);
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe void FreeMemory(void* p0);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe void* memmove(void* p0, void* p1, uint p2);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe void __ExceptionPtrCopy(void* p0, void* p1);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe void delete(void* p0);
 
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.ThisCall, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe void DestroyException(std.exception* p0);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern double _hypot(double p0, double p1);
 
     internal static double hypot(double x, double y)
@@ -183,37 +183,37 @@ internal partial class Module1
         return _hypot(x, y);
     }
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* _getFiberPtrId();
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern void _amsg_exit(int p0);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __security_init_cookie();
 
-    [DllImport("", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("KERNEL32.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern void Sleep(uint p0);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern void _cexit();
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, EntryPoint = "", ExactSpelling = false, PreserveSig = true, SetLastError = true)]
+    [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, PreserveSig = true, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     internal static extern void terminate();
 
     [SpecialName]
@@ -441,7 +441,7 @@ internal partial class Module1
         {
             ListProcessorName = ToManagedString((sbyte*)fields),
             ListProcessorStreet = ToManagedString((sbyte*)(fields + 50)),
-            ListProcessorLastLine = ToManagedString((sbyte*)(fields + 360)),
+            ListProcessorLastLine = ToManagedString((sbyte*)(fields + 100)),
             ListProcessorPhone = ToManagedString((sbyte*)(fields + 180)),
             MailerName = ToManagedString((sbyte*)(fields + 230)),
             MailerStreet = ToManagedString((sbyte*)(fields + 280)),
