@@ -68,12 +68,12 @@ namespace www.jalteria.com.webservices.MuvUpdate
 
         internal byte[] DownloadFile(string userName, string passWord, string fileName)
         {
-            return File.ReadAllBytes(Upload(userName, fileName));
+            return File.ReadAllBytes(UploadedFile(userName, fileName));
         }
 
         internal int ProcessFile(string fileName, string licenseKey, string toolkitKey, string pafId, string userName, CustomerInfo custInfo, CustomerProcessingSettingsWeb settings)
         {
-            Upload(userName, fileName);
+            UploadedFile(userName, fileName);
             lock (jobLock)
             {
                 int jobId = Directory.GetFiles(Folder("jobs")).Length + 1;
@@ -121,13 +121,13 @@ namespace www.jalteria.com.webservices.MuvUpdate
             return true;
         }
 
-        internal static string Folder(string name)
+        private static string Folder(string name)
         {
             string store = Environment.GetEnvironmentVariable("MUVUPDATE_STORE") ?? Path.Combine(Path.GetTempPath(), "MuvUpdate");
             return Directory.CreateDirectory(Path.Combine(store, name)).FullName;
         }
 
-        private static string Upload(string userName, string fileName)
+        private static string UploadedFile(string userName, string fileName)
         {
             string path = Path.Combine(Folder(Path.Combine("files", userName)), fileName);
             if (!File.Exists(path))
