@@ -76,8 +76,9 @@ namespace www.jalteria.com.webservices.MuvUpdate
             UploadedFile(userName, fileName);
             lock (jobLock)
             {
-                int jobId = Directory.GetFiles(Folder("jobs")).Length + 1;
-                Save(Path.Combine(Folder("jobs"), jobId + ".json"), new NcoaJob { UserName = userName, FileName = fileName, Settings = settings, Status = "submitted" });
+                string jobs = Folder("jobs");
+                int jobId = Directory.GetFiles(jobs).Length + 1;
+                Save(Path.Combine(jobs, jobId + ".json"), new NcoaJob { UserName = userName, FileName = fileName, Settings = settings, Status = "submitted" });
                 string paf = Path.Combine(Folder("pafs"), pafId + ".json");
                 if (!File.Exists(paf))
                 {
