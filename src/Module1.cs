@@ -1630,7 +1630,7 @@ internal partial class Module1
                         {
                             // If the larger growth fails, a second, much smaller reallocation is
                             // tried before giving up.
-                            IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4u + 8u)));
+                            IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4u + 16u)));
                             end = (delegate*<void>*)((byte*)block.ToPointer() + ((byte*)end - (byte*)begin));
                             begin = (delegate*<void>*)block.ToPointer();
                             *__pexit_list_size = *__pexit_list_size + 4u;
