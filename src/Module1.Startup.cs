@@ -2,7 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
-using b;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
@@ -93,12 +93,12 @@ internal partial class Module1
         {
             lb = true;
         }
-        SetMessage((gv*)support, "The C++ module failed to load during vtable initialization.\n");
+        SetMessage((MessageHandle*)support, "The C++ module failed to load during vtable initialization.\n");
         vtableState = Progress.State.Started;
         vtableState = Progress.State.Finished;
         if (moduleFlag)
         {
-            SetMessage((gv*)support, "The C++ module failed to load during native initialization.\n");
+            SetMessage((MessageHandle*)support, "The C++ module failed to load during native initialization.\n");
             nativeState = Progress.State.Started;
             lc = true;
             if (!IsSafeLoaderState() || __native_startup_state == __enative_startup_state.initializing)
@@ -112,7 +112,7 @@ internal partial class Module1
                 ll = true;
             }
             nativeState = Progress.State.Finished;
-            SetMessage((gv*)support, "The C++ module failed to load during process initialization.\n");
+            SetMessage((MessageHandle*)support, "The C++ module failed to load during process initialization.\n");
             processState = Progress.State.Started;
             _initatexit_m();
             la = true;
@@ -122,7 +122,7 @@ internal partial class Module1
         {
             InitializeDefaultDomain(support);
         }
-        SetMessage((gv*)support, "The C++ module failed to load during appdomain initialization.\n");
+        SetMessage((MessageHandle*)support, "The C++ module failed to load during appdomain initialization.\n");
         appDomainState = Progress.State.Started;
         _initatexit_app_domain();
         appDomainState = Progress.State.Finished;

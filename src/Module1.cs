@@ -5,7 +5,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
-using b;
+using CrtImplementationDetails;
 using www.jalteria.com.webservices.MuvUpdate;
 
 internal partial class Module1
@@ -1252,7 +1252,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe void InitializeDefaultDomain(LanguageSupport* support)
     {
-        SetMessage((gv*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetMessage((MessageHandle*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         rn();
     }
 
@@ -1260,7 +1260,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe void RegisterUnloadEvents(LanguageSupport* support)
     {
-        SetMessage((gv*)support, "The C++ module failed to load during registration for the unload events.\n");
+        SetMessage((MessageHandle*)support, "The C++ module failed to load during registration for the unload events.\n");
         RegisterUnloadHandler(new EventHandler(DomainUnload));
     }
 
@@ -1341,14 +1341,14 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe LanguageSupport* ConstructLanguageSupport(LanguageSupport* self)
     {
-        AllocHandle((gv*)self);
+        AllocHandle((MessageHandle*)self);
         return self;
     }
 
     [SecurityCritical]
     internal static unsafe void DestroyLanguageSupport(LanguageSupport* self)
     {
-        FreeHandle((gv*)self);
+        FreeHandle((MessageHandle*)self);
     }
 
     /// <summary>
@@ -1364,7 +1364,7 @@ internal partial class Module1
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetMessage((gv*)support, "The C++ module failed to load.\n");
+            SetMessage((MessageHandle*)support, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             // The increment sits in a constrained finally so it cannot be cut off halfway. entered
             // then records whether the counter must be undone.
@@ -1385,7 +1385,7 @@ internal partial class Module1
             {
                 Cleanup(support, ex);
             }
-            ThrowLoadException(GetMessage((gv*)support), ex);
+            ThrowLoadException(GetMessage((MessageHandle*)support), ex);
         }
         catch
         {
@@ -1393,13 +1393,13 @@ internal partial class Module1
             {
                 Cleanup(support, null);
             }
-            ThrowLoadException(GetMessage((gv*)support), null);
+            ThrowLoadException(GetMessage((MessageHandle*)support), null);
         }
     }
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal static unsafe gv* AllocHandle(gv* self)
+    internal static unsafe MessageHandle* AllocHandle(MessageHandle* self)
     {
         // The handle starts with no target. SetMessage later stores the current message in it.
         IntPtr handle = (IntPtr)GCHandle.Alloc(null);
@@ -1409,7 +1409,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void FreeHandle(gv* self)
+    internal static unsafe void FreeHandle(MessageHandle* self)
     {
         IntPtr pointer = new IntPtr(*(void**)self);
         GCHandle handle = (GCHandle)pointer;
@@ -1419,7 +1419,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe gv* SetMessage(gv* self, string message)
+    internal static unsafe MessageHandle* SetMessage(MessageHandle* self, string message)
     {
         IntPtr pointer = new IntPtr(*(void**)self);
         GCHandle handle = (GCHandle)pointer;
@@ -1428,7 +1428,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal static unsafe string GetMessage(gv* self)
+    internal static unsafe string GetMessage(MessageHandle* self)
     {
         IntPtr pointer = new IntPtr(*(void**)self);
         GCHandle handle = (GCHandle)pointer;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using b;
+using CrtImplementationDetails;
 using Xunit;
 
 public class StartupTests

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 // The module's runtime details: its start-up progress, its failure messages and its unload handlers.
-namespace b
+namespace CrtImplementationDetails
 {
     internal static class Progress
     {
@@ -15,7 +15,7 @@ namespace b
     }
 
     // A GCHandle kept as a pointer, as AllocHandle, SetMessage and FreeHandle use it.
-    internal unsafe struct gv
+    internal unsafe struct MessageHandle
     {
         internal void* handle;
     }
@@ -23,7 +23,7 @@ namespace b
     // The current failure message of the module's start.
     internal struct LanguageSupport
     {
-        internal gv message;
+        internal MessageHandle message;
     }
 
     internal class ModuleLoadException : Exception
