@@ -15,33 +15,33 @@ internal partial class Module1
 
     // The per-process part is initialised.
     [FixedAddressValueType]
-    internal static bool la;
+    internal static bool initializedPerProcess;
 
     // The default domain is entered.
     [FixedAddressValueType]
-    internal static bool lb;
+    internal static bool defaultDomainEntered;
 
     // The native part is initialised.
     [FixedAddressValueType]
-    internal static bool lc;
+    internal static bool initializedNative;
 
     // The native part was initialised by this module's start.
     [FixedAddressValueType]
-    internal static bool ll;
+    internal static bool initializedNativeFromStart;
 
     // The count of domains that have entered the module.
     [FixedAddressValueType]
-    internal static int ld;
+    internal static int domainCount;
 
     // The module's exit list: capacity, encoded begin and encoded end.
     [FixedAddressValueType]
-    internal static uint lp;
+    internal static uint __exit_list_size;
 
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* lq;
+    internal static unsafe delegate*<void>* __onexitbegin_m;
 
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* lr;
+    internal static unsafe delegate*<void>* __onexitend_m;
 
     /// <summary>
     /// The module's start, as its C++ module constructor had it.
@@ -63,21 +63,21 @@ internal partial class Module1
 
     // The module has a per-process part.
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool rj()
+    internal static bool HasPerProcess()
     {
         return true;
     }
 
     // The module has a native part.
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool rk()
+    internal static bool HasNative()
     {
         return true;
     }
 
     // On .NET the current domain is the default one.
     [SecurityCritical]
-    internal static unsafe void rn()
+    internal static unsafe void DoCallBackInDefaultDomain()
     {
         KeepAliveCallback(null);
     }
@@ -86,21 +86,21 @@ internal partial class Module1
     /// Runs each phase of the start. Each first sets the message that a failure in it reports.
     /// </summary>
     [SecurityCritical]
-    internal static unsafe void sb(LanguageSupport* support)
+    internal static unsafe void RunInitializationPhases(LanguageSupport* support)
     {
-        moduleFlag = AppDomain.CurrentDomain.IsDefaultAppDomain();
-        if (moduleFlag)
+        isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
+        if (isDefaultDomain)
         {
-            lb = true;
+            defaultDomainEntered = true;
         }
         SetMessage((MessageHandle*)support, "The C++ module failed to load during vtable initialization.\n");
         vtableState = Progress.State.Started;
         vtableState = Progress.State.Finished;
-        if (moduleFlag)
+        if (isDefaultDomain)
         {
             SetMessage((MessageHandle*)support, "The C++ module failed to load during native initialization.\n");
             nativeState = Progress.State.Started;
-            lc = true;
+            initializedNative = true;
             if (!IsSafeLoaderState() || __native_startup_state == __enative_startup_state.initializing)
             {
                 _amsg_exit(31);
@@ -109,13 +109,13 @@ internal partial class Module1
             {
                 __native_startup_state = __enative_startup_state.initializing;
                 __native_startup_state = __enative_startup_state.initialized;
-                ll = true;
+                initializedNativeFromStart = true;
             }
             nativeState = Progress.State.Finished;
             SetMessage((MessageHandle*)support, "The C++ module failed to load during process initialization.\n");
             processState = Progress.State.Started;
             _initatexit_m();
-            la = true;
+            initializedPerProcess = true;
             processState = Progress.State.Finished;
         }
         else if (IsInitializationPending())
@@ -131,23 +131,23 @@ internal partial class Module1
     }
 
     [SecurityCritical]
-    internal static unsafe void se()
+    internal static unsafe void UninitializeDefaultDomain()
     {
-        if (lb)
+        if (defaultDomainEntered)
         {
             DomainExitCallback(null);
         }
-        lb = false;
+        defaultDomainEntered = false;
     }
 
     [SecurityCritical]
-    internal static unsafe void sr(object value)
+    internal static unsafe void AllocLockHandle(object value)
     {
         lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
     [SecuritySafeCritical]
-    internal static object ss()
+    internal static object GetLockObject()
     {
         ValueType handle = GetLockHandle();
         if (handle == null)
@@ -158,7 +158,7 @@ internal partial class Module1
     }
 
     [SecurityCritical]
-    internal static unsafe void st()
+    internal static unsafe void FreeLockHandle()
     {
         ValueType handle = GetLockHandle();
         if (handle != null)
@@ -171,7 +171,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe void _exit_callback()
     {
-        RunExitList(lq, lr);
+        RunExitList(__onexitbegin_m, __onexitend_m);
         TerminateLock();
     }
 

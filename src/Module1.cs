@@ -17,7 +17,7 @@ internal partial class Module1
     internal static Progress.State vtableState;
 
     [FixedAddressValueType]
-    internal static bool moduleFlag;
+    internal static bool isDefaultDomain;
 
     [FixedAddressValueType]
     internal static Progress.State nativeState;
@@ -1197,7 +1197,7 @@ internal partial class Module1
     internal static bool IsInitializationPending()
     {
         int pending;
-        if (rj() && !la || rk() && !lc && (int)__native_startup_state == 0)
+        if (HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && (int)__native_startup_state == 0)
         {
             pending = 1;
         }
@@ -1211,7 +1211,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetDomainInitFlag()
     {
-        return lb;
+        return defaultDomainEntered;
     }
 
     internal static void ResetInitialized()
@@ -1224,9 +1224,9 @@ internal partial class Module1
         uninitialized = 0;
     }
 
-    internal static void ResetModuleFlag()
+    internal static void ResetDefaultDomainFlag()
     {
-        moduleFlag = false;
+        isDefaultDomain = false;
     }
 
     internal static void ResetProcessState()
@@ -1253,7 +1253,7 @@ internal partial class Module1
     internal static unsafe void InitializeDefaultDomain(LanguageSupport* support)
     {
         SetMessage((MessageHandle*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        rn();
+        DoCallBackInDefaultDomain();
     }
 
     [SecurityCritical]
@@ -1271,21 +1271,21 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Resets the startup flags so a later load starts from a clean state. _cexit runs only when ll
-    /// was set.
+    /// Resets the startup flags so a later load starts from a clean state. _cexit runs only when
+    /// initializedNativeFromStart was set.
     /// </summary>
     [SecurityCritical]
     internal static unsafe int DomainExitCallback(void* cookie)
     {
         _exit_callback();
-        la = false;
-        if (ll)
+        initializedPerProcess = false;
+        if (initializedNativeFromStart)
         {
             _cexit();
             __native_startup_state = (__enative_startup_state)0;
-            ll = false;
+            initializedNativeFromStart = false;
         }
-        lc = false;
+        initializedNative = false;
         return 0;
     }
 
@@ -1302,11 +1302,11 @@ internal partial class Module1
         {
             // The shared counter is decremented first, and only the domain that brings it to zero
             // runs the final step.
-            bool lastDomain = Interlocked.Decrement(ref ld) == 0;
+            bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
             InvokeAppExitCallback();
             if (lastDomain)
             {
-                se();
+                UninitializeDefaultDomain();
             }
         }
     }
@@ -1321,11 +1321,11 @@ internal partial class Module1
     {
         try
         {
-            bool lastDomain = Interlocked.Decrement(ref ld) == 0;
+            bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
             InvokeAppExitCallback();
             if (lastDomain)
             {
-                se();
+                UninitializeDefaultDomain();
             }
         }
         catch (Exception ex)
@@ -1373,10 +1373,10 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref ld);
+                Interlocked.Increment(ref domainCount);
                 entered = true;
             }
-            sb(support);
+            RunInitializationPhases(support);
         }
         catch (Exception ex)
         {
@@ -1452,7 +1452,7 @@ internal partial class Module1
     internal static unsafe void SetLockObject(object value)
     {
         lockHandle = null;
-        sr(value);
+        AllocLockHandle(value);
     }
 
     [SecuritySafeCritical]
@@ -1461,7 +1461,7 @@ internal partial class Module1
     internal static bool IsLockInitialized()
     {
         int present;
-        if (ss() == null)
+        if (GetLockObject() == null)
         {
             present = 0;
         }
@@ -1496,7 +1496,7 @@ internal partial class Module1
         lockRefCount = lockRefCount - 1;
         if (lockRefCount == 0)
         {
-            st();
+            FreeLockHandle();
         }
     }
 
@@ -1504,14 +1504,14 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static void EnterLock()
     {
-        Monitor.Enter(ss());
+        Monitor.Enter(GetLockObject());
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static void ExitLock()
     {
-        Monitor.Exit(ss());
+        Monitor.Exit(GetLockObject());
     }
 
     /// <summary>
@@ -1670,10 +1670,10 @@ internal partial class Module1
         {
             // 128 bytes holds 32 four-byte slots, which matches the starting capacity of 32.
             IntPtr block = Marshal.AllocHGlobal(128);
-            lq = (delegate*<void>*)EncodePointer(block.ToPointer());
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(block.ToPointer());
             // Begin and end start equal, so the new list is empty.
-            lr = lq;
-            lp = 32u;
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
         return result;

@@ -34,13 +34,13 @@ public class StartupTests
     {
         Assert.Equal(1, Module1.initialized);
         Assert.Equal(new[] { Progress.State.Finished, Progress.State.Finished, Progress.State.Finished, Progress.State.Finished }, new[] { Module1.vtableState, Module1.nativeState, Module1.processState, Module1.appDomainState });
-        Assert.True(Module1.la && Module1.lb && Module1.lc && Module1.ll);
+        Assert.True(Module1.initializedPerProcess && Module1.defaultDomainEntered && Module1.initializedNative && Module1.initializedNativeFromStart);
         Assert.Equal(__enative_startup_state.initialized, Module1.__native_startup_state);
-        Assert.Equal(new[] { 32u, 32u }, new[] { Module1.lp, Module1.__exit_list_size_app_domain });
-        Assert.NotNull(Module1.ss());
+        Assert.Equal(new[] { 32u, 32u }, new[] { Module1.__exit_list_size, Module1.__exit_list_size_app_domain });
+        Assert.NotNull(Module1.GetLockObject());
 
-        fixed (uint* size = &Module1.lp)
-        fixed (delegate*<void>** begin = &Module1.lq, end = &Module1.lr)
+        fixed (uint* size = &Module1.__exit_list_size)
+        fixed (delegate*<void>** begin = &Module1.__onexitbegin_m, end = &Module1.__onexitend_m)
         {
             AddExit(&ModuleExit, size, end, begin);
         }
@@ -54,9 +54,9 @@ public class StartupTests
 
         // The domain's list runs before the module's, each last added first.
         Assert.Equal(new[] { "domain last", "domain first", "module" }, exits);
-        Assert.False(Module1.la || Module1.lb || Module1.lc || Module1.ll);
+        Assert.False(Module1.initializedPerProcess || Module1.defaultDomainEntered || Module1.initializedNative || Module1.initializedNativeFromStart);
         Assert.Equal(__enative_startup_state.uninitialized, Module1.__native_startup_state);
-        Assert.Null(Module1.ss());
+        Assert.Null(Module1.GetLockObject());
     }
 
     [Fact]
