@@ -6,10 +6,10 @@ internal partial class Module1
     /// Converts length ANSI characters to a string, through a native wide buffer that is freed on
     /// every path.
     /// </summary>
-    internal static unsafe string nz(sbyte* text, uint length)
+    internal static unsafe string AnsiToString(sbyte* text, uint length)
     {
         uint size = GetWideSize(text, length);
-        msclr.interop.details.df buffer;
+        msclr.interop.details.wchar_buffer buffer;
         AllocWideBuffer(&buffer, size);
         try
         {
@@ -26,7 +26,7 @@ internal partial class Module1
     /// <summary>
     /// The characters of a string: inline below a capacity of 16, else in the heap block at offset 0.
     /// </summary>
-    internal static unsafe sbyte* StringData(std.at* self)
+    internal static unsafe sbyte* StringData(std.basic_string* self)
     {
         if (16u <= (uint)(*(int*)((byte*)self + 20)))
         {
@@ -39,7 +39,7 @@ internal partial class Module1
     /// Returns the string to its inline form. When built and on the heap, the first newSize
     /// characters move inline before the block is freed.
     /// </summary>
-    internal static unsafe void ow(std.at* self, bool built, uint newSize)
+    internal static unsafe void ResetString(std.basic_string* self, bool built, uint newSize)
     {
         uint capacity = (uint)(*(int*)((byte*)self + 20));
         if (built && 16u <= capacity)
@@ -56,7 +56,7 @@ internal partial class Module1
     /// <summary>
     /// Assigns count characters of other from pos on; fewer when other ends first.
     /// </summary>
-    internal static unsafe std.at* ou(std.at* self, std.at* other, uint pos, uint count)
+    internal static unsafe std.basic_string* AssignString(std.basic_string* self, std.basic_string* other, uint pos, uint count)
     {
         uint size = StringSize(other);
         if (size < pos)
@@ -66,13 +66,13 @@ internal partial class Module1
                 ThrowOutOfRange((sbyte*)message);
             }
         }
-        return ou(self, StringData(other) + pos, Math.Min(count, size - pos));
+        return AssignString(self, StringData(other) + pos, Math.Min(count, size - pos));
     }
 
     /// <summary>
     /// Assigns count characters from text, growing the heap block when they don't fit.
     /// </summary>
-    internal static unsafe std.at* ou(std.at* self, sbyte* text, uint count)
+    internal static unsafe std.basic_string* AssignString(std.basic_string* self, sbyte* text, uint count)
     {
         sbyte* data = StringData(self);
         if (IsInside(self, text))

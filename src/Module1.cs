@@ -581,35 +581,35 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Size (offset 16) and capacity (offset 20) are zeroed before ow runs, so it never sees stale
-    /// values.
+    /// Size (offset 16) and capacity (offset 20) are zeroed before ResetString runs, so it never
+    /// sees stale values.
     /// </summary>
     [SpecialName]
-    internal static unsafe std.at* ConstructString(std.at* self, std.at* other)
+    internal static unsafe std.basic_string* ConstructString(std.basic_string* self, std.basic_string* other)
     {
         *(int*)((byte*)self + 16) = 0;
         *(int*)((byte*)self + 20) = 0;
-        ow(self, false, 0u);
-        ou(self, other, 0u, uint.MaxValue);
+        ResetString(self, false, 0u);
+        AssignString(self, other, 0u, uint.MaxValue);
         return self;
     }
 
-    internal static unsafe std.at* ConstructString(std.at* self)
+    internal static unsafe std.basic_string* ConstructString(std.basic_string* self)
     {
         *(int*)((byte*)self + 16) = 0;
         *(int*)((byte*)self + 20) = 0;
-        ow(self, false, 0u);
+        ResetString(self, false, 0u);
         return self;
     }
 
     /// <summary>
     /// The length is measured up to the terminator. An empty text gives 0 without scanning.
     /// </summary>
-    internal static unsafe std.at* ConstructString(std.at* self, sbyte* text)
+    internal static unsafe std.basic_string* ConstructString(std.basic_string* self, sbyte* text)
     {
         *(int*)((byte*)self + 16) = 0;
         *(int*)((byte*)self + 20) = 0;
-        ow(self, false, 0u);
+        ResetString(self, false, 0u);
         sbyte* end;
         uint length;
         if (*text == 0)
@@ -626,29 +626,29 @@ internal partial class Module1
             while (*end != 0);
             length = (uint)(end - text);
         }
-        ou(self, text, length);
+        AssignString(self, text, length);
         return self;
     }
 
-    internal static unsafe std.at* MoveConstructString(std.at* self, std.at* other)
+    internal static unsafe std.basic_string* MoveConstructString(std.basic_string* self, std.basic_string* other)
     {
         *(int*)((byte*)self + 16) = 0;
         *(int*)((byte*)self + 20) = 0;
-        ow(self, false, 0u);
+        ResetString(self, false, 0u);
         TakeContents(self, other);
         return self;
     }
 
-    internal static unsafe void DestroyString(std.at* self)
+    internal static unsafe void DestroyString(std.basic_string* self)
     {
-        ow(self, true, 0u);
+        ResetString(self, true, 0u);
     }
 
     /// <summary>
     /// Converts a character count to bytes. For example, 10 characters become 20 bytes. Counts
     /// above INT_MAX saturate to uint.MaxValue instead of wrapping on the shift.
     /// </summary>
-    internal static unsafe msclr.interop.details.df* AllocWideBuffer(msclr.interop.details.df* self, uint size)
+    internal static unsafe msclr.interop.details.wchar_buffer* AllocWideBuffer(msclr.interop.details.wchar_buffer* self, uint size)
     {
         uint bytes;
         if (size <= 2147483647u)
@@ -663,33 +663,33 @@ internal partial class Module1
         return self;
     }
 
-    internal static unsafe void FreeWideBuffer(msclr.interop.details.df* self)
+    internal static unsafe void FreeWideBuffer(msclr.interop.details.wchar_buffer* self)
     {
         FreeMemory(*(void**)self);
     }
 
-    internal static unsafe char* WideBufferPointer(msclr.interop.details.df* self)
+    internal static unsafe char* WideBufferPointer(msclr.interop.details.wchar_buffer* self)
     {
         return *(char**)self;
     }
 
-    internal static unsafe msclr.interop.details.dg* AllocCharBuffer(msclr.interop.details.dg* self, uint size)
+    internal static unsafe msclr.interop.details.char_buffer* AllocCharBuffer(msclr.interop.details.char_buffer* self, uint size)
     {
         *(void**)self = AllocateMemory(size);
         return self;
     }
 
-    internal static unsafe void FreeCharBuffer(msclr.interop.details.dg* self)
+    internal static unsafe void FreeCharBuffer(msclr.interop.details.char_buffer* self)
     {
         FreeMemory(*(void**)self);
     }
 
-    internal static unsafe sbyte* CharBufferPointer(msclr.interop.details.dg* self)
+    internal static unsafe sbyte* CharBufferPointer(msclr.interop.details.char_buffer* self)
     {
         return *(sbyte**)self;
     }
 
-    internal static unsafe sbyte* ReleaseCharBuffer(msclr.interop.details.dg* self)
+    internal static unsafe sbyte* ReleaseCharBuffer(msclr.interop.details.char_buffer* self)
     {
         sbyte* buffer = *(sbyte**)self;
         *(sbyte**)self = null;
@@ -699,7 +699,7 @@ internal partial class Module1
     /// <summary>
     /// Moves the contents of other into self and leaves other empty.
     /// </summary>
-    internal static unsafe void TakeContents(std.at* self, std.at* other)
+    internal static unsafe void TakeContents(std.basic_string* self, std.basic_string* other)
     {
         // A capacity below 16 means the characters live inline in the object. The copy covers size
         // + 1 bytes so the terminator comes along. For example, "abc" copies 4 bytes.
@@ -737,10 +737,10 @@ internal partial class Module1
         *(int*)((byte*)self + 16) = *(int*)((byte*)other + 16);
         *(int*)((byte*)self + 20) = *(int*)((byte*)other + 20);
         // other is reset last, after its size and capacity have been copied.
-        ow(other, false, 0u);
+        ResetString(other, false, 0u);
     }
 
-    internal static unsafe std.at* AssignCString(std.at* self, sbyte* text)
+    internal static unsafe std.basic_string* AssignCString(std.basic_string* self, sbyte* text)
     {
         sbyte* end;
         uint length;
@@ -758,32 +758,32 @@ internal partial class Module1
             while (*end != 0);
             length = (uint)(end - text);
         }
-        return ou(self, text, length);
+        return AssignString(self, text, length);
     }
 
-    internal static unsafe uint StringSize(std.at* self)
+    internal static unsafe uint StringSize(std.basic_string* self)
     {
         return (uint)(*(int*)((byte*)self + 16));
     }
 
-    internal static unsafe std.dh* InitAllocator(std.dh* self)
+    internal static unsafe std.char_allocator* InitAllocator(std.char_allocator* self)
     {
         return self;
     }
 
-    internal static unsafe std.di* InitStringValue(std.di* self, std.dh* allocator)
+    internal static unsafe std.string_value* InitStringValue(std.string_value* self, std.char_allocator* allocator)
     {
         *(int*)((byte*)self + 16) = 0;
         *(int*)((byte*)self + 20) = 0;
         return self;
     }
 
-    internal static unsafe std.dj* StringAllocator(std.di* self, std.dj* result)
+    internal static unsafe std.byte_allocator* StringAllocator(std.string_value* self, std.byte_allocator* result)
     {
         return result;
     }
 
-    internal static unsafe std.dj* SelectAllocator(std.dj* self, std.dj* result)
+    internal static unsafe std.byte_allocator* SelectAllocator(std.byte_allocator* self, std.byte_allocator* result)
     {
         return result;
     }
@@ -792,7 +792,7 @@ internal partial class Module1
     /// Returns true only when ptr lies in [data, data + size). A null ptr is never inside.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsInside(std.at* self, sbyte* ptr)
+    internal static unsafe bool IsInside(std.basic_string* self, sbyte* ptr)
     {
         if (ptr != null)
         {
@@ -828,27 +828,27 @@ internal partial class Module1
         return false;
     }
 
-    internal static unsafe std.dj* InitByteAllocator(std.dj* self)
+    internal static unsafe std.byte_allocator* InitByteAllocator(std.byte_allocator* self)
     {
         return self;
     }
 
-    internal static unsafe std.dj* InitByteAllocator(std.dj* self, std.dh* other)
+    internal static unsafe std.byte_allocator* InitByteAllocator(std.byte_allocator* self, std.char_allocator* other)
     {
         return self;
     }
 
-    internal static unsafe void DeallocateBytes(std.dj* self, sbyte* ptr, uint count)
+    internal static unsafe void DeallocateBytes(std.byte_allocator* self, sbyte* ptr, uint count)
     {
         delete((void*)ptr);
     }
 
-    internal static unsafe std.dh* RebindAllocator(std.dh* self, std.dh* allocator)
+    internal static unsafe std.char_allocator* RebindAllocator(std.char_allocator* self, std.char_allocator* allocator)
     {
         return self;
     }
 
-    internal static unsafe std.dm* InitStringStorage(std.dm* self)
+    internal static unsafe std.string_storage* InitStringStorage(std.string_storage* self)
     {
         *(int*)((byte*)self + 16) = 0;
         *(int*)((byte*)self + 20) = 0;
@@ -858,23 +858,23 @@ internal partial class Module1
     /// <summary>
     /// The largest size is one less than uint.MaxValue.
     /// </summary>
-    internal static unsafe uint MaxStringSize(std.at* self)
+    internal static unsafe uint MaxStringSize(std.basic_string* self)
     {
         return 4294967294u;
     }
 
-    internal static unsafe std.dh* SelectCharAllocator(std.dh* self, std.dh* result)
+    internal static unsafe std.char_allocator* SelectCharAllocator(std.char_allocator* self, std.char_allocator* result)
     {
         return result;
     }
 
     [SpecialName]
-    internal static unsafe std.dh* CopyAllocator(std.dh* self, std.dh* other)
+    internal static unsafe std.char_allocator* CopyAllocator(std.char_allocator* self, std.char_allocator* other)
     {
         return self;
     }
 
-    internal static unsafe void DeallocateChars(std.dh* self, sbyte* ptr, uint count)
+    internal static unsafe void DeallocateChars(std.char_allocator* self, sbyte* ptr, uint count)
     {
         delete((void*)ptr);
     }
@@ -889,7 +889,7 @@ internal partial class Module1
     /// A count of 0 returns null without allocating. A failed allocation raises the native
     /// bad_alloc, and the null return after it is not reached in normal flow.
     /// </summary>
-    internal static unsafe sbyte* AllocateBytes(std.dj* self, uint count)
+    internal static unsafe sbyte* AllocateBytes(std.byte_allocator* self, uint count)
     {
         void* memory = null;
         if (count != 0u)
@@ -903,12 +903,12 @@ internal partial class Module1
         return (sbyte*)memory;
     }
 
-    internal static unsafe uint MaxByteCount(std.dj* self)
+    internal static unsafe uint MaxByteCount(std.byte_allocator* self)
     {
         return uint.MaxValue;
     }
 
-    internal static unsafe sbyte* AllocateChars(std.dh* self, uint count)
+    internal static unsafe sbyte* AllocateChars(std.char_allocator* self, uint count)
     {
         void* memory = null;
         if (count != 0u)
@@ -922,12 +922,12 @@ internal partial class Module1
         return (sbyte*)memory;
     }
 
-    internal static unsafe uint AllocatorMaxSize(std.dh* allocator)
+    internal static unsafe uint AllocatorMaxSize(std.char_allocator* allocator)
     {
         return uint.MaxValue;
     }
 
-    internal static unsafe uint MaxCharCount(std.dh* self)
+    internal static unsafe uint MaxCharCount(std.char_allocator* self)
     {
         return uint.MaxValue;
     }
@@ -936,7 +936,7 @@ internal partial class Module1
     /// The size passed to strcpy_s includes the terminator, so at most 31 visible characters fit.
     /// Longer input makes strcpy_s fail and return nonzero.
     /// </summary>
-    internal static unsafe int CopyField32(a.eb* destination, sbyte* source)
+    internal static unsafe int CopyField32(CharArrays.Chars32* destination, sbyte* source)
     {
         return strcpy_s((sbyte*)destination, 32u, source);
     }
@@ -963,7 +963,7 @@ internal partial class Module1
                 while (*end != 0);
             }
             int length = (int)(end - text);
-            result = nz(text, (uint)length);
+            result = AnsiToString(text, (uint)length);
         }
         return result;
     }
@@ -971,7 +971,7 @@ internal partial class Module1
     /// <summary>
     /// Holds at most 49 characters plus the terminator.
     /// </summary>
-    internal static unsafe int CopyField50(a.ec* destination, sbyte* source)
+    internal static unsafe int CopyField50(CharArrays.Chars50* destination, sbyte* source)
     {
         return strcpy_s((sbyte*)destination, 50u, source);
     }
@@ -979,7 +979,7 @@ internal partial class Module1
     /// <summary>
     /// Holds at most 1 character plus the terminator.
     /// </summary>
-    internal static unsafe int CopyField2(a.ed* destination, sbyte* source)
+    internal static unsafe int CopyField2(CharArrays.Chars2* destination, sbyte* source)
     {
         return strcpy_s((sbyte*)destination, 2u, source);
     }
@@ -987,7 +987,7 @@ internal partial class Module1
     /// <summary>
     /// Holds at most 2 characters plus the terminator.
     /// </summary>
-    internal static unsafe int CopyField3(a.ee* destination, sbyte* source)
+    internal static unsafe int CopyField3(CharArrays.Chars3* destination, sbyte* source)
     {
         return strcpy_s((sbyte*)destination, 3u, source);
     }
@@ -995,7 +995,7 @@ internal partial class Module1
     /// <summary>
     /// Holds at most 5 characters plus the terminator.
     /// </summary>
-    internal static unsafe int CopyField6(a.ef* destination, sbyte* source)
+    internal static unsafe int CopyField6(CharArrays.Chars6* destination, sbyte* source)
     {
         return strcpy_s((sbyte*)destination, 6u, source);
     }
@@ -1003,7 +1003,7 @@ internal partial class Module1
     /// <summary>
     /// Holds at most 4 characters plus the terminator.
     /// </summary>
-    internal static unsafe int CopyField5(a.eg* destination, sbyte* source)
+    internal static unsafe int CopyField5(CharArrays.Chars5* destination, sbyte* source)
     {
         return strcpy_s((sbyte*)destination, 5u, source);
     }
@@ -1011,17 +1011,17 @@ internal partial class Module1
     /// <summary>
     /// Holds at most 255 characters plus the terminator.
     /// </summary>
-    internal static unsafe int CopyField256(a.eh* destination, sbyte* source)
+    internal static unsafe int CopyField256(CharArrays.Chars256* destination, sbyte* source)
     {
         return strcpy_s((sbyte*)destination, 256u, source);
     }
 
-    internal static unsafe std.at* ForwardString(std.at* value)
+    internal static unsafe std.basic_string* ForwardString(std.basic_string* value)
     {
         return value;
     }
 
-    internal static unsafe void ConstructBytePointer(std.dj* self, sbyte** ptr, sbyte** value)
+    internal static unsafe void ConstructBytePointer(std.byte_allocator* self, sbyte** ptr, sbyte** value)
     {
         sbyte** target = ptr;
         bool constructed = false;
@@ -1042,7 +1042,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void DestroyBytePointer(std.dj* self, sbyte** ptr)
+    internal static unsafe void DestroyBytePointer(std.byte_allocator* self, sbyte** ptr)
     {
     }
 
@@ -1070,7 +1070,7 @@ internal partial class Module1
         return value;
     }
 
-    internal static unsafe void ConstructCharPointer(std.dh* allocator, sbyte** ptr, sbyte** value)
+    internal static unsafe void ConstructCharPointer(std.char_allocator* allocator, sbyte** ptr, sbyte** value)
     {
         sbyte** target = ptr;
         bool constructed = false;
@@ -1091,11 +1091,11 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void DestroyCharPointer(std.dh* allocator, sbyte** ptr)
+    internal static unsafe void DestroyCharPointer(std.char_allocator* allocator, sbyte** ptr)
     {
     }
 
-    internal static unsafe void ConstructPointer(std.dh* self, sbyte** ptr, sbyte** value)
+    internal static unsafe void ConstructPointer(std.char_allocator* self, sbyte** ptr, sbyte** value)
     {
         sbyte** target = ptr;
         bool constructed = false;
@@ -1116,7 +1116,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void DestroyPointer(std.dh* self, sbyte** ptr)
+    internal static unsafe void DestroyPointer(std.char_allocator* self, sbyte** ptr)
     {
     }
 

@@ -6,17 +6,17 @@ namespace std
 {
     // A string: 16 bytes of inline characters or a heap pointer, then the size and the capacity.
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct at
+    internal struct basic_string
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct di
+    internal struct string_value
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct dm
+    internal struct string_storage
     {
     }
 
@@ -24,11 +24,11 @@ namespace std
     {
     }
 
-    internal struct dh
+    internal struct char_allocator
     {
     }
 
-    internal struct dj
+    internal struct byte_allocator
     {
     }
 
@@ -99,53 +99,53 @@ namespace std
 namespace msclr.interop.details
 {
     // A wide-character buffer: one pointer.
-    internal unsafe struct df
+    internal unsafe struct wchar_buffer
     {
         internal char* buffer;
     }
 
     // A char buffer: one pointer.
-    internal unsafe struct dg
+    internal unsafe struct char_buffer
     {
         internal sbyte* buffer;
     }
 }
 
 // The fixed character fields that CopyField32 ... CopyField256 fill.
-namespace a
+namespace CharArrays
 {
     [StructLayout(LayoutKind.Sequential, Size = 32)]
-    internal struct eb
+    internal struct Chars32
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 50)]
-    internal struct ec
+    internal struct Chars50
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 2)]
-    internal struct ed
+    internal struct Chars2
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 3)]
-    internal struct ee
+    internal struct Chars3
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 6)]
-    internal struct ef
+    internal struct Chars6
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 5)]
-    internal struct eg
+    internal struct Chars5
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 256)]
-    internal struct eh
+    internal struct Chars256
     {
     }
 }
