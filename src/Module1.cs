@@ -544,9 +544,9 @@ internal partial class Module1
         {
             // Both native structures are converted before the call, so a bad layout fails before
             // anything is sent.
-            CustomerProcessingSettingsWeb settings2 = ToProcessingSettings(settings);
-            CustomerInfo custInfo2 = ToCustomerInfo(custInfo);
-            return WSBridgeNET.WSBridge.ProcessData(ToManagedString(pathName), ToManagedString(licenseKey), ToManagedString(toolkitKey), ToManagedString(pafId), ToManagedString(userName), custInfo2, settings2);
+            CustomerProcessingSettingsWeb processingSettings = ToProcessingSettings(settings);
+            CustomerInfo customerInfo = ToCustomerInfo(custInfo);
+            return WSBridgeNET.WSBridge.ProcessData(ToManagedString(pathName), ToManagedString(licenseKey), ToManagedString(toolkitKey), ToManagedString(pafId), ToManagedString(userName), customerInfo, processingSettings);
         }
         catch (Exception ex)
         {
