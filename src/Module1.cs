@@ -399,7 +399,7 @@ internal partial class Module1
     {
         // The Win32 call takes an int count, so counts above INT_MAX would turn negative and are
         // refused.
-        if (count > 2147483647u)
+        if (count > int.MaxValue)
         {
             throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
         }
@@ -416,7 +416,7 @@ internal partial class Module1
 
     internal static unsafe void ConvertToWide(char* dest, uint size, sbyte* source, uint count)
     {
-        if (size > 2147483647u || count > 2147483647u)
+        if (size > int.MaxValue || count > int.MaxValue)
         {
             throw new ArgumentOutOfRangeException("Size of string exceeds INT_MAX.");
         }
@@ -651,7 +651,7 @@ internal partial class Module1
     internal static unsafe msclr.interop.details.wchar_buffer* AllocWideBuffer(msclr.interop.details.wchar_buffer* self, uint size)
     {
         uint bytes;
-        if (size <= 2147483647u)
+        if (size <= int.MaxValue)
         {
             bytes = size << 1;
         }
@@ -1197,7 +1197,7 @@ internal partial class Module1
     internal static bool IsInitializationPending()
     {
         int pending;
-        if (HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && (int)__native_startup_state == 0)
+        if (HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.uninitialized)
         {
             pending = 1;
         }
@@ -1282,7 +1282,7 @@ internal partial class Module1
         if (initializedNativeFromStart)
         {
             _cexit();
-            __native_startup_state = (__enative_startup_state)0;
+            __native_startup_state = __enative_startup_state.uninitialized;
             initializedNativeFromStart = false;
         }
         initializedNative = false;
