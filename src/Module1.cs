@@ -219,7 +219,7 @@ internal partial class Module1
     [SpecialName]
     internal static unsafe std.exception_ptr* AssignExceptionPtr(std.exception_ptr* self, std.exception_ptr* other)
     {
-        __ExceptionPtrCopy((void*)self, (void*)other);
+        __ExceptionPtrCopy(self, other);
         return self;
     }
 
@@ -272,7 +272,7 @@ internal partial class Module1
         }
         else
         {
-            result = (sbyte*)memmove((void*)first1, (void*)first2, count);
+            result = (sbyte*)memmove(first1, first2, count);
         }
         return result;
     }
@@ -708,7 +708,7 @@ internal partial class Module1
             uint size = (uint)(*(int*)((byte*)other + 16) + 1);
             if (size != 0u)
             {
-                memmove((void*)self, (void*)other, size);
+                memmove(self, other, size);
             }
         }
         else
@@ -729,7 +729,7 @@ internal partial class Module1
             {
                 if (!constructed)
                 {
-                    delete((void*)target, (void*)self);
+                    delete(target, self);
                 }
             }
             *(int*)other = 0;
@@ -840,7 +840,7 @@ internal partial class Module1
 
     internal static unsafe void DeallocateBytes(std.byte_allocator* self, sbyte* ptr, uint count)
     {
-        delete((void*)ptr);
+        delete(ptr);
     }
 
     internal static unsafe std.char_allocator* RebindAllocator(std.char_allocator* self, std.char_allocator* allocator)
@@ -876,7 +876,7 @@ internal partial class Module1
 
     internal static unsafe void DeallocateChars(std.char_allocator* self, sbyte* ptr, uint count)
     {
-        delete((void*)ptr);
+        delete(ptr);
     }
 
     [SpecialName]
@@ -1037,7 +1037,7 @@ internal partial class Module1
         {
             if (!constructed)
             {
-                delete((void*)target, (void*)ptr);
+                delete(target, ptr);
             }
         }
     }
@@ -1086,7 +1086,7 @@ internal partial class Module1
         {
             if (!constructed)
             {
-                delete((void*)target, (void*)ptr);
+                delete(target, ptr);
             }
         }
     }
@@ -1111,7 +1111,7 @@ internal partial class Module1
         {
             if (!constructed)
             {
-                delete((void*)target, (void*)ptr);
+                delete(target, ptr);
             }
         }
     }
@@ -1442,7 +1442,7 @@ internal partial class Module1
         if (lockHandle != null)
         {
             IntPtr value = new IntPtr(lockHandle);
-            return (ValueType)GCHandle.FromIntPtr(value);
+            return GCHandle.FromIntPtr(value);
         }
         return null;
     }
@@ -1607,7 +1607,7 @@ internal partial class Module1
                             {
                                 grow = 2048u;
                             }
-                            IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(bytes + grow)));
+                            IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(bytes + grow)));
                             // The end pointer is rebuilt from the byte offset because
                             // ReAllocHGlobal may move the block.
                             end = (delegate*<void>*)((byte*)block.ToPointer() + used);
@@ -1630,7 +1630,7 @@ internal partial class Module1
                         {
                             // If the larger growth fails, a second, much smaller reallocation is
                             // tried before giving up.
-                            IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4u + 16u)));
+                            IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4u + 16u)));
                             end = (delegate*<void>*)((byte*)block.ToPointer() + ((byte*)end - (byte*)begin));
                             begin = (delegate*<void>*)block.ToPointer();
                             *__pexit_list_size = *__pexit_list_size + 4u;
@@ -1641,8 +1641,8 @@ internal partial class Module1
                     // OutOfMemoryException leaves it null and the caller gets -1.
                     end++;
                     registered = func;
-                    *__ponexitbegin_e = (delegate*<void>*)EncodePointer((void*)begin);
-                    *__ponexitend_e = (delegate*<void>*)EncodePointer((void*)end);
+                    *__ponexitbegin_e = (delegate*<void>*)EncodePointer(begin);
+                    *__ponexitend_e = (delegate*<void>*)EncodePointer(end);
                 }
                 catch (OutOfMemoryException)
                 {
@@ -1709,7 +1709,7 @@ internal partial class Module1
     internal static unsafe delegate*<void*> ResolveFunctionPointer(delegate*<void*> methodToken)
     {
         ModuleHandle module = GetThisModuleHandle();
-        RuntimeMethodHandle method = module.ResolveMethodHandle((int)(void*)methodToken);
+        RuntimeMethodHandle method = module.ResolveMethodHandle((int)methodToken);
         IntPtr pointer = method.GetFunctionPointer();
         return (delegate*<void*>)pointer.ToPointer();
     }
