@@ -341,17 +341,8 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool ConditionEquals(std.error_condition* self, std.error_condition* other)
     {
-        int equal;
         // Two conditions are equal only when both the category pointer and the value match.
-        if (*(int*)((byte*)self + 4) == *(int*)((byte*)other + 4) && *(int*)self == *(int*)other)
-        {
-            equal = 1;
-        }
-        else
-        {
-            equal = 0;
-        }
-        return equal != 0;
+        return *(int*)((byte*)self + 4) == *(int*)((byte*)other + 4) && *(int*)self == *(int*)other;
     }
 
     internal static unsafe std.error_condition* DefaultErrorCondition(std.error_category* self, std.error_condition* result, int errorValue)
@@ -364,16 +355,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool CategoryEquivalent(std.error_category* self, std.error_code* code, int errorValue)
     {
-        int equal;
-        if (self == *(std.error_category**)((byte*)code + 4) && *(int*)code == errorValue)
-        {
-            equal = 1;
-        }
-        else
-        {
-            equal = 0;
-        }
-        return equal != 0;
+        return self == *(std.error_category**)((byte*)code + 4) && *(int*)code == errorValue;
     }
 
     internal static unsafe void DestroySystemErrorBase(std._System_error* self)
@@ -562,16 +544,7 @@ internal partial class Module1
     {
         try
         {
-            int result;
-            if (!WSBridgeNET.WSBridge.CancelNCOAJob(jobId, ToManagedString(licenseKey), ToManagedString(userName)))
-            {
-                result = 0;
-            }
-            else
-            {
-                result = 1;
-            }
-            return result;
+            return WSBridgeNET.WSBridge.CancelNCOAJob(jobId, ToManagedString(licenseKey), ToManagedString(userName)) ? 1 : 0;
         }
         catch (Exception ex)
         {
@@ -1196,16 +1169,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsInitializationPending()
     {
-        int pending;
-        if (HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.uninitialized)
-        {
-            pending = 1;
-        }
-        else
-        {
-            pending = 0;
-        }
-        return pending != 0;
+        return HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.uninitialized;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1460,16 +1424,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockInitialized()
     {
-        int present;
-        if (GetLockObject() == null)
-        {
-            present = 0;
-        }
-        else
-        {
-            present = 1;
-        }
-        return present != 0;
+        return GetLockObject() != null;
     }
 
     /// <summary>
